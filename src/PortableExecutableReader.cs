@@ -136,10 +136,12 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
 
             ntHeaders.FileHeader = MarshalBytesToStruct<IMAGE_FILE_HEADER>(reader);
 
-            // The 0x100 bit of Characteristics selects the 32-bit optional header; otherwise the
-            // 64-bit one is read. ReadSectionHeaders and ReadImportDescriptors repeat this test
+            // The Magic that starts the optional header selects it: 0x10b is the 32-bit one;
+            // otherwise the 64-bit one (0x20b) is read. ReadImportDescriptors repeats this test
             // and must stay in step, because only the chosen header is filled.
-            if ((ntHeaders.FileHeader.Characteristics & 0x100) == 0x100)
+            ushort magic = reader.ReadUInt16();
+            reader.BaseStream.Seek(-2, SeekOrigin.Current);
+            if (magic == 0x10b)
             {
                 // Marshals 224 bytes: 96 of fixed fields plus 16 data directories of 8 bytes each.
                 // The stream is left just past the header.
@@ -179,28 +181,11 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
         {
             var sectionHeaders = new List<IMAGE_SECTION_HEADER>();
 
-            if ((ntHeaders.FileHeader.Characteristics & 0x100) == 0x100)
+            // There is no seek here: headers are read back to back from where ReadNtHeaders
+            // left the stream. The section table holds NumberOfSections headers.
+            for (int i = 0; i < ntHeaders.FileHeader.NumberOfSections; ++i)
             {
-                // There is no seek here: headers are read back to back from where ReadNtHeaders
-                // left the stream. One header is read for each data directory whose Size is
-                // nonzero.
-                for (int i = 0; i < ntHeaders.OptionalHeader32.NumberOfRvaAndSizes; ++i)
-                {
-                    if (ntHeaders.OptionalHeader32.DataDirectory[i].Size != 0)
-                    {
-                        sectionHeaders.Add(MarshalBytesToStruct<IMAGE_SECTION_HEADER>(reader));
-                    }
-                }
-            }
-            else
-            {
-                for (int i = 0; i < ntHeaders.OptionalHeader64.NumberOfRvaAndSizes; ++i)
-                {
-                    if (ntHeaders.OptionalHeader64.DataDirectory[i].Size != 0)
-                    {
-                        sectionHeaders.Add(MarshalBytesToStruct<IMAGE_SECTION_HEADER>(reader));
-                    }
-                }
+                sectionHeaders.Add(MarshalBytesToStruct<IMAGE_SECTION_HEADER>(reader));
             }
 
             return sectionHeaders.ToArray();
@@ -218,7 +203,7 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
             var importDescriptors = new List<IMAGE_IMPORT_DESCRIPTOR>();
             IMAGE_DATA_DIRECTORY importTableDirectory;
 
-            if ((ntHeaders.FileHeader.Characteristics & 0x100) == 0x100)
+            if (ntHeaders.OptionalHeader32.Magic == 0x10b)
             {
                 // Entry 1 of the data directory is the import table. Its VirtualAddress is an rva,
                 // so it goes through RVAToOffset before seeking.
@@ -317,7 +302,7 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
             public UInt32 Signature;
             public IMAGE_FILE_HEADER FileHeader;
             /// <summary>
-            /// Only the optional header chosen by the 0x100 bit is filled. The other keeps its
+            /// Only the optional header chosen by its Magic is filled. The other keeps its
             /// default value, with a null DataDirectory.
             /// </summary>
             public IMAGE_OPTIONAL_HEADER32 OptionalHeader32;
@@ -336,9 +321,6 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
             public uint PointerToSymbolTable;
             public uint NumberOfSymbols;
             public ushort SizeOfOptionalHeader;
-            /// <summary>
-            /// Its 0x100 bit decides which optional header follows.
-            /// </summary>
             public ushort Characteristics;
         }
 

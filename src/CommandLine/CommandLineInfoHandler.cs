@@ -86,15 +86,21 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.CommandLine
                     Task<string> outputTask = process.StandardOutput.ReadToEndAsync();
                     Task<string> errorTask = process.StandardError.ReadToEndAsync();
 
-                    // Zero means wait without limit; any other value bounds the wait.
-                    if (info.TimeOutInMilliseconds == 0)
+                    // Cancelling the token kills the process, which ends the wait below.
+                    using (cancellationToken.Register(() => process.Kill()))
                     {
-                        process.WaitForExit();
+                        // Zero means wait without limit; any other value bounds the wait.
+                        if (info.TimeOutInMilliseconds == 0)
+                        {
+                            process.WaitForExit();
+                        }
+                        else
+                        {
+                            process.WaitForExit(info.TimeOutInMilliseconds);
+                        }
                     }
-                    else
-                    {
-                        process.WaitForExit(info.TimeOutInMilliseconds);
-                    }
+
+                    cancellationToken.ThrowIfCancellationRequested();
 
                     // Result blocks until each stream reaches its end. Both are read before the
                     // using block disposes the process.
@@ -104,7 +110,7 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.CommandLine
                         Error = errorTask.Result
                     };
                 }
-            });
+            }, cancellationToken);
         }
     }
 }

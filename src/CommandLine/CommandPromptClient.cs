@@ -67,7 +67,7 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.CommandLine
                 TimeOutInMilliseconds = info.TimeOutInMilliseconds
             };
 
-            return _commandLineClient.RunAsync(commandLineInfo);
+            return _commandLineClient.RunAsync(commandLineInfo, cancellationToken);
         }
     }
 }
