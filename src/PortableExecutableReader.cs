@@ -58,8 +58,14 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
         {
             // Marshal.SizeOf gives the marshalled size, including ByValArray and ByValTStr fields.
             // For example, it is 64 bytes for IMAGE_DOS_HEADER and 40 for IMAGE_SECTION_HEADER.
-            // Later reads rely on the stream advancing by exactly that amount.
+            // Later reads rely on the stream advancing by exactly that amount, so a stream that
+            // ends sooner is refused before any bytes are marshalled.
             var bytes = reader.ReadBytes(Marshal.SizeOf(typeof(T)));
+            if (bytes.Length != Marshal.SizeOf(typeof(T)))
+            {
+                throw new EndOfStreamException("Portable executable ends inside a header.");
+            }
+
             // The byte array is pinned so its address stays fixed while PtrToStructure copies from
             // it.
             var gcHandle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
@@ -212,6 +218,12 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
             else
             {
                 importTableDirectory = ntHeaders.OptionalHeader64.DataDirectory[1];
+            }
+
+            // An image without imports has a zero import directory, which no section holds.
+            if (importTableDirectory.VirtualAddress == 0)
+            {
+                return importDescriptors.ToArray();
             }
 
             reader.BaseStream.Seek(RVAToOffset(sectionHeaders, importTableDirectory.VirtualAddress), SeekOrigin.Begin);

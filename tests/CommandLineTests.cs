@@ -3,6 +3,7 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.Tests
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.IO;
     using System.Threading;
     using System.Threading.Tasks;
     using QuavaNex.VisualStudio.Common.Infrastructure.CommandLine;
@@ -46,14 +47,18 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.Tests
         }
 
         /// <summary>
-        /// A process that outlasts the time-out has no exit code to give
+        /// A process that outlasts the time-out is killed and the run times out
         /// </summary>
         [Fact]
-        public async Task RunAsyncFaultsWhenTimeOutPasses()
+        public async Task RunAsyncKillsProcessWhenTimeOutPasses()
         {
-            CommandLineInfo info = new CommandLineInfo("sleep") { Arguments = "5", TimeOutInMilliseconds = 100 };
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            CommandLineInfo info = new CommandLineInfo("/bin/sh") { Arguments = "-c \"sleep 1; echo done > " + path + "\"", TimeOutInMilliseconds = 100 };
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => new CommandLineClient().RunAsync(info));
+            await Assert.ThrowsAsync<TimeoutException>(() => new CommandLineClient().RunAsync(info));
+            await Task.Delay(1500);
+
+            Assert.False(File.Exists(path));
         }
 
         /// <summary>

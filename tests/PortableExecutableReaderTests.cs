@@ -28,14 +28,9 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.Tests
         [Fact]
         public void ImportsInLaterSectionAreRead()
         {
-            byte[] image = new byte[0x600];
+            byte[] image = NewImage(0x600);
             Action<int, uint> put = (offset, value) => BitConverter.GetBytes(value).CopyTo(image, offset);
-            put(0, 0x5A4D);
-            put(60, 64);
-            put(64, 0x4550);
             put(70, 2);
-            put(88, 0x20b);
-            put(196, 16);
             put(208, 0x2000);
             put(212, 60);
             for (uint i = 0; i < 2; ++i)
@@ -56,12 +51,47 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.Tests
         }
 
         /// <summary>
+        /// An image without an import table imports nothing
+        /// </summary>
+        [Fact]
+        public void ImageWithoutImportTableHasNoImportNames()
+        {
+            Assert.Empty(new PortableExecutableReader(new BinaryReader(new MemoryStream(NewImage(0x200)))).ImportNames);
+        }
+
+        /// <summary>
+        /// An image that ends inside its optional header is refused
+        /// </summary>
+        [Fact]
+        public void TruncatedImageThrows()
+        {
+            Assert.Throws<EndOfStreamException>(() => new PortableExecutableReader(new BinaryReader(new MemoryStream(NewImage(200)))));
+        }
+
+        /// <summary>
         /// Bytes without the DOS magic are refused
         /// </summary>
         [Fact]
         public void BytesThatAreNoPortableExecutableThrow()
         {
             Assert.Throws<InvalidOperationException>(() => new PortableExecutableReader(new BinaryReader(new MemoryStream(new byte[64]))));
+        }
+
+        /// <summary>
+        /// Makes a PE32+ image with its headers up to the data directory count, and no sections
+        /// </summary>
+        /// <param name="length">The length of the image in bytes</param>
+        /// <returns>The image</returns>
+        private static byte[] NewImage(int length)
+        {
+            byte[] image = new byte[length];
+            Action<int, uint> put = (offset, value) => BitConverter.GetBytes(value).CopyTo(image, offset);
+            put(0, 0x5A4D);
+            put(60, 64);
+            put(64, 0x4550);
+            put(88, 0x20b);
+            put(196, 16);
+            return image;
         }
     }
 }

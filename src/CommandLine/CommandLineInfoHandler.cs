@@ -89,14 +89,16 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure.CommandLine
                     // Cancelling the token kills the process, which ends the wait below.
                     using (cancellationToken.Register(() => process.Kill()))
                     {
-                        // Zero means wait without limit; any other value bounds the wait.
+                        // Zero means wait without limit; any other value bounds the wait, and a
+                        // process still running when it passes is killed.
                         if (info.TimeOutInMilliseconds == 0)
                         {
                             process.WaitForExit();
                         }
-                        else
+                        else if (!process.WaitForExit(info.TimeOutInMilliseconds))
                         {
-                            process.WaitForExit(info.TimeOutInMilliseconds);
+                            process.Kill();
+                            throw new TimeoutException("Process did not exit within the time-out.");
                         }
                     }
 
