@@ -270,7 +270,7 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
             }
         }
 
-        #pragma warning disable 169
+        #pragma warning disable 649
 
         /// <summary>
         /// Represents the dos header of a portable executable.
@@ -498,6 +498,6 @@ namespace QuavaNex.VisualStudio.Common.Infrastructure
             public uint FirstThunk;
         }
 
-        #pragma warning restore 169
+        #pragma warning restore 649
     }
 }
